@@ -41,7 +41,7 @@ namespace KNmAplvaBD{
 
         /// <summary>
         /// Rebuilds the channel and logs in again with the stored payload; a login result of 1 is
-        /// raised with the server's error text. It needs a prior Set_Appserver and ProgramLogin,
+        /// raised with the login's error text. It needs a prior Set_Appserver and ProgramLogin,
         /// since otherwise the stored values are null.
         /// </summary>
         private void InicializaServer(){
@@ -53,7 +53,8 @@ namespace KNmAplvaBD{
         public void Set_Appserver(string valueA, string valueB){
             g_valueA = valueA;
             g_valueB = valueB;
-            // Replaces the channel without closing the previous one.
+            // The previous channel is aborted before it is replaced.
+            if (com != null) { ((System.ServiceModel.IClientChannel)com).Abort(); }
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
         }
 
@@ -64,7 +65,7 @@ namespace KNmAplvaBD{
         #region IAppServer Members
         //Operations
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData){
-            object resp, resp1, resp2;
+            object resp, resp1;
             try{
                 resp = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result is turned into DBNull so the COM caller receives an empty variant
@@ -79,11 +80,10 @@ namespace KNmAplvaBD{
                 InicializaServer();
                 resp1 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (resp1 == null) { return DBNull.Value; } else { return resp1; }
-            } catch (TimeoutException){
-                // A timeout gets the same single reconnect and retry as a communication failure.
-                InicializaServer();
-                resp2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (resp2 == null) { return DBNull.Value; } else { return resp2; }
+            } catch (TimeoutException e){
+                // A timeout is reported without a retry: the server may already have applied the
+                // delta.
+                throw new COMException(e.GetType().FullName + Message);
             } catch (System.Exception e){
                 // The type name is joined to the message with no separator.
                 throw new COMException(e.GetType().FullName + e.Message);
@@ -226,15 +226,15 @@ namespace KNmAplvaBD{
             }catch (System.ServiceModel.FaultException fault) {
                 throw new COMException(fault.Message);
             }catch (System.ServiceModel.CommunicationException fault) {
-                // A communication failure or timeout returns 0 with the exception text instead of
-                // throwing, so InicializaServer only raises when the service answers 1.
+                // A communication failure or timeout returns 1 with the exception text instead of
+                // throwing, as a refused login does, so InicializaServer raises it.
                 p_data_out = 0;
                 p_txtError = fault.Message;
-                return 0;
+                return 1;
             }catch (TimeoutException fault) {
                 p_data_out = 0;
                 p_txtError = fault.Message;
-                return 0;
+                return 1;
             } catch (System.Exception e) {
                 throw new COMException(e.Message);
             }
@@ -349,8 +349,8 @@ namespace KNmAplvaBD{
             }catch (System.ServiceModel.FaultException fault){
                             throw new COMException(fault.Message);
             }catch (System.ServiceModel.CommunicationException){
-                // On a communication failure or timeout the channel is rebuilt, the user logs in
-                // again and the statement is sent once more.
+                // On a communication failure the channel is rebuilt, the user logs in again and the
+                // statement is sent once more.
                 InicializaServer();
                 object[] D_in1, D_out1;
                 int resp1;
@@ -358,14 +358,9 @@ namespace KNmAplvaBD{
                 resp1 = com.EjecutarSQL(D_in1, out D_out1, out pStError);
                 pDataOUT = D_out1;
                 return resp1;
-            }catch (TimeoutException){
-                InicializaServer();
-                object[] D_in2, D_out2;
-                int resp2;
-                D_in2 = (object[])pDataIN;
-                resp2 = com.EjecutarSQL(D_in2, out D_out2, out pStError);
-                pDataOUT = D_out2;
-                return resp2;
+            }catch (TimeoutException e){
+                // A timeout is reported without a retry: the statement may already have run.
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }catch (Exception e) {
                 throw new COMException(e.GetType().FullName + "  " + e.Message);
             }

@@ -5,8 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace KNmAplvaBD.Tests{
@@ -204,6 +206,31 @@ namespace KNmAplvaBD.Tests{
             var e = Assert.Throws<COMException>(() => generico.Generic(new object[] { 1 }, out _));
             Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
             Assert.Throws<COMException>(() => ejecutar.AS_Execute("", "select 1", ref parametros, ref dueno));
+        }
+
+        [Fact]
+        public void Tras_un_timeout_no_reenvia_la_escritura_que_el_servidor_ya_aplico(){
+            using var lento = Conectado();
+            using var actualiza = Conectado();
+            using var ejecuta = Conectado();
+            Filas(lento, "create table abonos (id integer)");
+            int desde = srv.Lineas().Count;
+            var ocupado = Task.Run(() => Filas(lento, "with recursive c(n) as (select 1 union all select n + 1 from c where n < 20000000) select count(*) from c"));
+            srv.Esperar("with recursive", desde);
+            object dueno = null;
+            Plazo(actualiza);
+            var e = Assert.Throws<COMException>(() => actualiza.AS_ApplyUpdates("abonos", new object[] { new object[] { 1 } }, 0, out _, ref dueno));
+            Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
+            Plazo(ejecuta);
+            e = Assert.Throws<COMException>(() => ejecuta.EjecutarSQL(new object[] { "insert into abonos values (2)" }, out _, out _));
+            Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
+            ocupado.Wait();
+            Assert.Equal(new object[] { new object[] { 1L }, new object[] { 2L } }, Filas(lento, "select id from abonos order by id"));
+        }
+        /// <summary>Gives the client's channel a reply timeout of a fifth of a second.</summary>
+        private static void Plazo(KNmAplva cliente){
+            var canal = typeof(KNmAplva).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente);
+            ((System.ServiceModel.IContextChannel)canal).OperationTimeout = TimeSpan.FromSeconds(0.2);
         }
 
         [Fact]

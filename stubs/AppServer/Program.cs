@@ -180,10 +180,11 @@ namespace AppServer{
 
     /// <summary>
     /// Sends an error's text as the fault's reason; Mono's own fault for a FaultException can't be
-    /// written.
+    /// written. An error outside a call, such as a reply to a client that already left, has no
+    /// request to answer.
     /// </summary>
     public class Falla : IErrorHandler{
-        public bool HandleError(Exception error) { return false; }
+        public bool HandleError(Exception error) { return OperationContext.Current == null; }
         public void ProvideFault(Exception error, MessageVersion version, ref Message fault){
             fault = Message.CreateMessage(version, MessageFault.CreateFault(FaultCode.CreateSenderFaultCode("Falla", "http://kactus"), error.Message), "http://kactus/Falla");
             fault.Headers.RelatesTo = OperationContext.Current.IncomingMessageHeaders.MessageId;

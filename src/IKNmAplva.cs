@@ -8,7 +8,7 @@ namespace KNmAplvaBD{
         /// <summary>
         /// Must be called first; it builds the channel used by every other method.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);   
+        void Set_Appserver(string pStServidor, string pStPuerto);   
         /// <summary>
         /// A result of 1 means the login failed and p_txtError holds the reason.
         /// </summary>

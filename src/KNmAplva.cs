@@ -27,8 +27,8 @@ namespace KNmAplvaBD{
         /// Connection arguments kept from the last Set_Appserver call so a reconnect can rebuild
         /// the channel with them.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_Servidor;
+        private string g_Puerto;
         /// <summary>
         /// Text used in place of the exception message when a timeout or lost connection is
         /// reported to the client.
@@ -45,17 +45,17 @@ namespace KNmAplvaBD{
         /// since otherwise the stored values are null.
         /// </summary>
         private void InicializaServer(){
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_Servidor, g_Puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror)== 1){
                 throw new COMException(g_Txterror);
             }
         }
-        public void Set_Appserver(string valueA, string valueB){
-            g_valueA = valueA;
-            g_valueB = valueB;
+        public void Set_Appserver(string pStServidor, string pStPuerto){
+            g_Servidor = pStServidor;
+            g_Puerto = pStPuerto;
             // The previous channel is aborted before it is replaced.
             if (com != null) { ((System.ServiceModel.IClientChannel)com).Abort(); }
-            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServerService>(pStServidor, pStPuerto).Channel;
         }
 
         #endregion

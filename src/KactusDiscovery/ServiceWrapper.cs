@@ -2,15 +2,15 @@ using System.ServiceModel;
 
 namespace KactusDiscovery{
     /// <summary>
-    /// Builds the channel to the application server at net.tcp://valueA:valueB/AppServer
-    /// (valueA the host, valueB the port).
+    /// Builds the channel to the application server at net.tcp://servidor:puerto/AppServer
+    /// (servidor the host, puerto the port).
     /// </summary>
     public class ServiceWrapper<T>{
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB){
+        public ServiceWrapper(string servidor, string puerto){
             Channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/AppServer")).CreateChannel();
+                new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/AppServer")).CreateChannel();
         }
     }
 }

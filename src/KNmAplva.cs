@@ -65,7 +65,7 @@ namespace KNmAplvaBD{
         #region IAppServer Members
         //Operations
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData){
-            object resp, resp1;
+            object resp;
             try{
                 resp = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result is turned into DBNull so the COM caller receives an empty variant
@@ -78,8 +78,8 @@ namespace KNmAplvaBD{
                 // more; an exception from the retry is not caught here and reaches the caller
                 // unwrapped.
                 InicializaServer();
-                resp1 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (resp1 == null) { return DBNull.Value; } else { return resp1; }
+                resp = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (resp == null) { return DBNull.Value; } else { return resp; }
             } catch (TimeoutException e){
                 // A timeout is reported without a retry: the server may already have applied the
                 // delta.
@@ -104,7 +104,7 @@ namespace KNmAplvaBD{
                 Parametros = new object[1];
                 Parametros[0] = Params;
             }
-            object resp, resp1, resp2;
+            object resp;
             try{
                 resp = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Parametros, ref OwnerData);
                 // The caller's parameters always come back as an empty string, whatever the
@@ -115,14 +115,14 @@ namespace KNmAplvaBD{
                 throw new COMException(fault.Message);
             }catch (System.ServiceModel.CommunicationException){
                  InicializaServer();
-                resp1 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Parametros, ref OwnerData);
+                resp = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Parametros, ref OwnerData);
                 Params = "";
-                return resp1;
+                return resp;
             }catch (TimeoutException){
                 InicializaServer();
-                resp2 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Parametros, ref OwnerData);
+                resp = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Parametros, ref OwnerData);
                 Params = "";
-                return resp2;
+                return resp;
             }catch (System.Exception e){
                 throw new COMException(e.GetType().FullName + e.Message);
             }
@@ -309,8 +309,7 @@ namespace KNmAplvaBD{
         public int GenerarRMT(object pDataIN) {
             try {
                 object[] D_in = (object[])pDataIN;
-                int resp= com.GenerarRMT(D_in);
-                return resp;
+                return com.GenerarRMT(D_in);
             }catch (System.ServiceModel.FaultException fault){
                 throw new COMException(fault.Message);
             }catch (System.ServiceModel.CommunicationException e){
@@ -352,12 +351,10 @@ namespace KNmAplvaBD{
                 // On a communication failure the channel is rebuilt, the user logs in again and the
                 // statement is sent once more.
                 InicializaServer();
-                object[] D_in1, D_out1;
-                int resp1;
-                D_in1 = (object[])pDataIN;
-                resp1 = com.EjecutarSQL(D_in1, out D_out1, out pStError);
-                pDataOUT = D_out1;
-                return resp1;
+                D_in = (object[])pDataIN;
+                resp = com.EjecutarSQL(D_in, out D_out, out pStError);
+                pDataOUT = D_out;
+                return resp;
             }catch (TimeoutException e){
                 // A timeout is reported without a retry: the statement may already have run.
                 throw new COMException(e.GetType().FullName + "  " + Message);
